@@ -12,7 +12,7 @@ namespace AUAVEval
 
         public bool DLC_DoLF { get ; set ; }
 
-        private const int TrefCounts = (int)7576807;
+        private const int TrefCounts = 7576807;
         private const double TC50Scale = 1.677722e+09;
 
         public AUAV_Ops()
@@ -113,7 +113,7 @@ namespace AUAVEval
                 LinBlock[i].A = Convert.ToDouble(tempi);
                 // Scales the signed 32-bit hex word to about -1..1. For example, "40000000" gives
                 // about 0.5.
-                LinBlock[i].A /= (UInt32)Int32.MaxValue;
+                LinBlock[i].A /= Int32.MaxValue;
                 if (LinBlock[i].A > 1)
                     LinBlock[i].A -= 2;
 
@@ -123,7 +123,7 @@ namespace AUAVEval
                     tempi = Convert.ToInt32(AAe1, 16);
 
                 LinBlock[i].B = Convert.ToDouble(tempi);
-                LinBlock[i].B /= (UInt32)Int32.MaxValue;
+                LinBlock[i].B /= Int32.MaxValue;
                 if (LinBlock[i].B > 1)
                     LinBlock[i].B -= 2;
 
@@ -133,7 +133,7 @@ namespace AUAVEval
                     tempi = Convert.ToInt32(AAe2, 16);
 
                 LinBlock[i].C = Convert.ToDouble(tempi);
-                LinBlock[i].C /= (UInt32)Int32.MaxValue;
+                LinBlock[i].C /= Int32.MaxValue;
                 if (LinBlock[i].C > 1)
                     LinBlock[i].C -= 2;
 
@@ -143,7 +143,7 @@ namespace AUAVEval
                     tempi = Convert.ToInt32(AAe3, 16);
 
                 LinBlock[i].D = Convert.ToDouble(tempi);
-                LinBlock[i].D /= (UInt32)Int32.MaxValue;
+                LinBlock[i].D /= Int32.MaxValue;
                 if (LinBlock[i].D > 1)
                     LinBlock[i].D -= 2;
 
@@ -204,8 +204,8 @@ namespace AUAVEval
             Int32 pin_shifted = Pin - (1 << 23);
             Int32 t_m_trefC = Tin - TrefCounts;
 
-            POD = (double)(pin_shifted);
-            POD /= (double)((1 << 23) - 1);
+            POD = pin_shifted;
+            POD /= (1 << 23) - 1;
             xx = LinBlock[Partnum].A * POD * POD * POD;
             xx2 = LinBlock[Partnum].B * POD * POD;
             xx3 = LinBlock[Partnum].C * POD;
