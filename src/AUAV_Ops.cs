@@ -29,15 +29,14 @@ namespace AUAVEval
         /// </summary>
         public bool GetPRange(SerialPort spt,ref ushort Drange, ref ushort Arange)
         {
-            string G1, G2;
-            G1 = "XX";
+            string G2;
             G2 = "XX";
             try
             {
                 spt.WriteLine("RID");	// send command to Eval Board
                 // The first reply line is read only to consume it. The ranges come from the second
                 // line.
-                G1 = spt.ReadLine();
+                spt.ReadLine();
                 G2 = spt.ReadLine();
             }
             catch (TimeoutException)
@@ -59,7 +58,6 @@ namespace AUAVEval
             double tempd;
             String DAe0, DAe1, DAe2, DAe3, DAtc50h, DAtc50l, DAes;
             String AAe0, AAe1, AAe2, AAe3, AAtc50h, AAtc50l, AAes;
-            String line;
             String DLine;
             String ALine;
 
@@ -69,10 +67,10 @@ namespace AUAVEval
                 spt.WriteLine("DEXT");	// send command to Eval Board to get extd lin parameters
                 // Each command returns two lines. The first is discarded and the second holds the
                 // packed coefficients.
-                line = spt.ReadLine();
+                spt.ReadLine();
                 DLine = spt.ReadLine();
                 spt.WriteLine("AEXT");	// send command to Eval Board to get extd lin parameters
-                line = spt.ReadLine();
+                spt.ReadLine();
                 ALine = spt.ReadLine();
             }
             catch (TimeoutException)
