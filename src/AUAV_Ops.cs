@@ -29,15 +29,15 @@ namespace AUAVEval
         /// </summary>
         public bool GetPRange(SerialPort spt,ref ushort Drange, ref ushort Arange)
         {
-            string G2;
-            G2 = "XX";
+            string RangeLine;
+            RangeLine = "XX";
             try
             {
                 spt.WriteLine("RID");	// send command to Eval Board
                 // The first reply line is read only to consume it. The ranges come from the second
                 // line.
                 spt.ReadLine();
-                G2 = spt.ReadLine();
+                RangeLine = spt.ReadLine();
             }
             catch (TimeoutException)
             {
@@ -46,8 +46,8 @@ namespace AUAVEval
 
             // The first four characters are two hex bytes. For example, "1A05" gives Drange 0x1A
             // and Arange 0x05.
-            Drange = Convert.ToUInt16(G2.Substring(0, 2), 16);
-            Arange = Convert.ToUInt16(G2.Substring(2, 2), 16);
+            Drange = Convert.ToUInt16(RangeLine.Substring(0, 2), 16);
+            Arange = Convert.ToUInt16(RangeLine.Substring(2, 2), 16);
 
             return true;
         }
@@ -193,7 +193,7 @@ namespace AUAVEval
         {
             bool goodflag = true;
             double POD;
-            double xx, xx2, xx3;
+            double cubic, square, linear;
             double correction;
             Int32 iCorrection;
 
@@ -204,12 +204,12 @@ namespace AUAVEval
 
             POD = pin_shifted;
             POD /= (1 << 23) - 1;
-            xx = LinBlock[Partnum].A * POD * POD * POD;
-            xx2 = LinBlock[Partnum].B * POD * POD;
-            xx3 = LinBlock[Partnum].C * POD;
+            cubic = LinBlock[Partnum].A * POD * POD * POD;
+            square = LinBlock[Partnum].B * POD * POD;
+            linear = LinBlock[Partnum].C * POD;
 
             // This is the cubic fit A·x³ + B·x² + C·x + D, added to POD as an offset.
-            correction = xx + xx2 + xx3 + LinBlock[Partnum].D;
+            correction = cubic + square + linear + LinBlock[Partnum].D;
 
             // correction at +25C
             correction = POD + correction;
